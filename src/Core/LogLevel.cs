@@ -1,0 +1,3 @@
+namespace AlvoVia.Linux.Core;
+
+public enum LogLevel { Debug, Info, Warn, Error }
