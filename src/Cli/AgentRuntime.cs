@@ -31,6 +31,14 @@ public static class AgentRuntime
             return;
         }
 
+        await ServeAsync(settings, externalCt, onConnectionChanged);
+    }
+
+    /// <summary>
+    /// Everything behind the licence gate: the vault, the relay socket and its handlers.
+    /// </summary>
+    internal static async Task ServeAsync(AgentSettings settings, CancellationToken externalCt, Action<bool>? onConnectionChanged)
+    {
         Logger.Info($"Brivitec Linux Agent başlıyor (agent={settings.AgentId})");
 
         var vault = ConnectionProfileStore.Load();

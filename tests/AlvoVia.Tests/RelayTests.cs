@@ -1,0 +1,66 @@
+using AlvoVia.Linux.Core;
+using Newtonsoft.Json.Linq;
+
+namespace AlvoVia.Tests;
+
+[Collection("agent")]
+public sealed class RelayTests
+{
+    private readonly StubServer _stub;
+    public RelayTests(AgentFixture f) { _stub = f.Stub; }
+
+    [Fact]
+    public async Task Schema_lists_tables_and_columns_or_reports_unknown_profile()
+    {
+        await _stub.SendAsync("schema_request", "maria");
+        var schema = await _stub.WaitForAsync("agent:schema", e => (string?)e["profileName"] == "maria");
+        var items = schema["tables"]!.Single(t => (string?)t["name"] == "items");
+        Assert.Equal(new[] { "id", "name", "price" }, items["columns"]!.Select(c => (string?)c["name"]).OrderBy(n => n));
+        Assert.False((bool)items["columns"]!.Single(c => (string?)c["name"] == "name")["nullable"]!);
+        Assert.True((bool)items["columns"]!.Single(c => (string?)c["name"] == "price")["nullable"]!);
+
+        await _stub.SendAsync("schema_request", new { profileName = "missing" });
+        var err = await _stub.WaitForAsync("agent:schema_error", e => (string?)e["profileName"] == "missing");
+        Assert.Equal("PROFILE_NOT_FOUND", (string?)err["code"]);
+    }
+
+    [Fact]
+    public async Task Profile_caps_reported_per_profile_on_connect()
+    {
+        JToken Caps(string name) => _stub.WaitForAsync("agent:profile_caps", e => (string?)e["profileName"] == name).Result["caps"]!;
+        await Task.Yield();
+        Assert.True((bool)Caps("maria")["canWrite"]!);
+        Assert.Equal("mysql", (string?)Caps("maria")["driver"]);
+        Assert.False((bool)Caps("maria_ro")["canWrite"]!);
+        Assert.True((bool)Caps("maria_ro")["canRead"]!);
+        Assert.True((bool)Caps("pg")["canWrite"]!);
+        Assert.Equal("postgres", (string?)Caps("pg")["driver"]);
+    }
+
+    [Fact]
+    public async Task Wa_status_answers_not_ready_before_login()
+    {
+        await _stub.SendAsync("wa_status_request", new { requestId = "st-1" });
+        var r = await _stub.WaitForAsync("agent:wa_status_result", e => (string?)e["requestId"] == "st-1");
+        Assert.True((bool)r["ok"]!);
+        Assert.False((bool)r["ready"]!);
+        Assert.False((bool)r["isLoggedIn"]!);
+    }
+
+    [Fact]
+    public async Task Update_required_logs_a_warning()
+    {
+        var lines = new List<string>();
+        Action<string> h = l => { lock (lines) lines.Add(l); };
+        Logger.OnLog += h;
+        try
+        {
+            await _stub.SendAsync("update_required", new { minVersion = "9.9.9" });
+            await TestEnv.Eventually(() =>
+            {
+                lock (lines) return Task.FromResult(lines.FirstOrDefault(l => l.Contains("[WARN]") && l.Contains("minimum version 9.9.9")));
+            }, "update warning");
+        }
+        finally { Logger.OnLog -= h; }
+    }
+}
