@@ -4,6 +4,8 @@
 //    readable at GET /relay/events?since=N (and /relay/clients for the handshake auth).
 //  - the licence API: POST .../auth/agent-jwt always refuses (403 with an "error" field).
 //  - object storage: PUT /storage/<key> stores the body under the data folder, GET returns it.
+//  - the update server: GET /update/latest.txt serves the version a tester sets with
+//    POST /update/latest {version} (starts at --latest / STUB_LATEST, default 1.0.0).
 // Usage: node stubs/server.js [--port N] [--data DIR]   (or STUB_PORT / STUB_DATA); port 0 picks one.
 'use strict';
 const http = require('http');
@@ -19,6 +21,7 @@ const port = Number(arg('port', 'STUB_PORT', '4100'));
 const dataDir = path.resolve(arg('data', 'STUB_DATA', path.join(__dirname, 'data')));
 fs.mkdirSync(path.join(dataDir, 'storage'), { recursive: true });
 
+let latest = arg('latest', 'STUB_LATEST', '1.0.0');
 const events = [];
 const clients = [];
 
@@ -34,8 +37,7 @@ function json(res, status, obj) {
   res.end(JSON.stringify(obj));
 }
 function storagePath(key) {
-  const p = path.join(dataDir, 'storage', encodeURIComponent(decodeURIComponent(key)));
-  return p;
+  return path.join(dataDir, 'storage', encodeURIComponent(decodeURIComponent(key)));
 }
 
 const server = http.createServer(async (req, res) => {
@@ -57,6 +59,14 @@ const server = http.createServer(async (req, res) => {
     }
     if (req.method === 'POST' && url.pathname.endsWith('/auth/agent-jwt')) {
       return json(res, 403, { error: 'Lisans sunucusu (stand-in) aktivasyonu reddetti' });
+    }
+    if (req.method === 'GET' && url.pathname === '/update/latest.txt') {
+      res.writeHead(200, { 'Content-Type': 'text/plain' });
+      return res.end(latest + '\n');
+    }
+    if (req.method === 'POST' && url.pathname === '/update/latest') {
+      latest = JSON.parse(body.toString()).version;
+      return json(res, 200, { latest });
     }
     if (url.pathname.startsWith('/storage/')) {
       const file = storagePath(url.pathname.slice('/storage/'.length));

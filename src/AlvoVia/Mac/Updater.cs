@@ -16,7 +16,8 @@ namespace AlvoVia.Mac;
 /// </summary>
 public static class Updater
 {
-    private const string Base = "https://releases.agent-vendor.example/agent/macos/gui";
+    private static string Base =>
+        Environment.GetEnvironmentVariable("ALVOVIA_UPDATE_URL") ?? "https://releases.agent-vendor.example/agent/macos/gui";
     private static string LatestUrl => Base + "/latest.txt";
     // Mimariye özel paket.
     private static string ArchLabel =>
