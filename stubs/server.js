@@ -6,9 +6,15 @@
 //  - object storage: PUT /storage/<key> stores the body under the data folder, GET returns it.
 //  - the update server: GET /update/latest.txt serves the version a tester sets with
 //    POST /update/latest {version} (starts at --latest / STUB_LATEST, default 1.0.0).
-// Usage: node stubs/server.js [--port N] [--data DIR]   (or STUB_PORT / STUB_DATA); port 0 picks one.
+//  - web.whatsapp.com: an HTTPS listener (self-signed certificate made with openssl at start) whose
+//    page shows a QR canvas until a tester POSTs /wa/scan, then the logged-in state. The stand-in
+//    wa-js (wa-js.js) stores what it sends here: /wa/messages, /wa/statuses (GET to read them).
+// Usage: node stubs/server.js [--port N] [--wa-port N] [--data DIR] [--latest V]
+//        (or STUB_PORT / STUB_WA_PORT / STUB_DATA / STUB_LATEST); port 0 picks a free one.
 'use strict';
 const http = require('http');
+const https = require('https');
+const { execFileSync } = require('child_process');
 const fs = require('fs');
 const path = require('path');
 const { Server } = require('socket.io');
@@ -18,11 +24,31 @@ function arg(name, env, def) {
   return i > 0 ? process.argv[i + 1] : (process.env[env] || def);
 }
 const port = Number(arg('port', 'STUB_PORT', '4100'));
+const waPort = Number(arg('wa-port', 'STUB_WA_PORT', '4443'));
 const dataDir = path.resolve(arg('data', 'STUB_DATA', path.join(__dirname, 'data')));
 fs.mkdirSync(path.join(dataDir, 'storage'), { recursive: true });
 
 let latest = arg('latest', 'STUB_LATEST', '1.0.0');
 const events = [];
+const wa = { scanned: false, seq: 0, messages: [], statuses: [] };
+const WA_PAGE = `<!doctype html><html><head><meta charset="utf-8"><title>WhatsApp (stand-in)</title></head>
+<body><h1>WhatsApp Web (stand-in)</h1><div id="app"></div><script>
+var app = document.getElementById('app');
+function qr() {
+  var c = document.createElement('canvas'), g = c.getContext('2d');
+  c.width = c.height = 264; c.setAttribute('aria-label', 'Scan me!');
+  g.fillStyle = '#fff'; g.fillRect(0, 0, 264, 264); g.fillStyle = '#000';
+  for (var y = 0; y < 33; y++) for (var x = 0; x < 33; x++) if (Math.random() < 0.5) g.fillRect(x * 8, y * 8, 8, 8);
+  return c;
+}
+function poll() {
+  fetch('/wa/state').then(function (r) { return r.json(); }).then(function (s) {
+    if (s.scanned) app.textContent = 'Bağlı';
+    else if (!app.querySelector('canvas')) app.appendChild(qr());
+  });
+}
+poll(); setInterval(poll, 1000);
+</script></body></html>`;
 const clients = [];
 
 function readBody(req) {
@@ -38,6 +64,39 @@ function json(res, status, obj) {
 }
 function storagePath(key) {
   return path.join(dataDir, 'storage', encodeURIComponent(decodeURIComponent(key)));
+}
+
+function waRoute(req, res, url, body) {
+  if (url.pathname !== '/' && !url.pathname.startsWith('/wa/')) return false;
+  const input = body.length ? JSON.parse(body.toString()) : {};
+  const route = req.method + ' ' + url.pathname;
+  if (route === 'GET /') {
+    res.writeHead(200, { 'Content-Type': 'text/html; charset=utf-8' });
+    return res.end(WA_PAGE);
+  }
+  if (route === 'GET /wa/state') return json(res, 200, { scanned: wa.scanned });
+  if (route === 'POST /wa/scan') { wa.scanned = true; console.log('wa: QR scanned'); return json(res, 200, { scanned: true }); }
+  if (route === 'GET /wa/messages') return json(res, 200, wa.messages);
+  if (route === 'GET /wa/statuses') return json(res, 200, wa.statuses);
+  if (route === 'GET /wa/chats') {
+    const chats = new Map();
+    for (const m of wa.messages) chats.set(m.to, { id: m.to, name: m.to, t: m.t });
+    return json(res, 200, [...chats.values()]);
+  }
+  if (route === 'POST /wa/messages' || route === 'POST /wa/statuses') {
+    const list = route.endsWith('messages') ? wa.messages : wa.statuses;
+    const item = { ...input, id: 'stub-' + ++wa.seq, t: Math.floor(Date.now() / 1000) };
+    list.push(item);
+    console.log(`wa: stored ${item.type} ${item.id} → ${item.to || 'status'}`);
+    return json(res, 200, item);
+  }
+  if (route === 'POST /wa/statuses/delete') {
+    const i = wa.statuses.findIndex((st) => st.id === input.id);
+    if (i < 0) return json(res, 404, { error: 'status bulunamadı: ' + input.id });
+    wa.statuses.splice(i, 1);
+    return json(res, 200, { deleted: input.id });
+  }
+  return false;
 }
 
 const server = http.createServer(async (req, res) => {
@@ -68,6 +127,7 @@ const server = http.createServer(async (req, res) => {
       latest = JSON.parse(body.toString()).version;
       return json(res, 200, { latest });
     }
+    if (waRoute(req, res, url, body) !== false) return;
     if (url.pathname.startsWith('/storage/')) {
       const file = storagePath(url.pathname.slice('/storage/'.length));
       if (req.method === 'PUT') {
@@ -97,6 +157,22 @@ io.on('connection', (socket) => {
   socket.on('disconnect', (reason) => console.log(`relay: agent disconnected ${socket.id} (${reason})`));
 });
 
+const keyFile = path.join(dataDir, 'wa-key.pem');
+const certFile = path.join(dataDir, 'wa-cert.pem');
+execFileSync('openssl', ['req', '-x509', '-newkey', 'rsa:2048', '-nodes', '-keyout', keyFile, '-out', certFile,
+  '-days', '30', '-subj', '/CN=web.whatsapp.com'], { stdio: 'ignore' });
+const waServer = https.createServer({ key: fs.readFileSync(keyFile), cert: fs.readFileSync(certFile) }, async (req, res) => {
+  const url = new URL(req.url, 'https://web.whatsapp.com');
+  const body = await readBody(req);
+  try {
+    if (waRoute(req, res, url, body) === false) json(res, 404, { error: 'not found' });
+  } catch (e) {
+    json(res, 500, { error: String(e && e.message || e) });
+  }
+});
+
 server.listen(port, '127.0.0.1', () => {
-  console.log(`stub listening ${server.address().port}`);
+  waServer.listen(waPort, '127.0.0.1', () => {
+    console.log(`stub listening ${server.address().port} ${waServer.address().port}`);
+  });
 });

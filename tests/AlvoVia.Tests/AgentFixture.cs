@@ -8,7 +8,8 @@ namespace AlvoVia.Tests;
 
 /// <summary>
 /// Starts the agent behind the licence gate (AgentRuntime.ServeAsync) against the stub relay,
-/// with profiles on the real MariaDB and PostgreSQL. Table items holds 1200 rows in both.
+/// with profiles on the real MariaDB and PostgreSQL (table items holds 1200 rows in both) and
+/// WhatsApp Web on the stand-in page and wa-js.
 /// </summary>
 public sealed class AgentFixture : IAsyncLifetime
 {
@@ -39,6 +40,11 @@ public sealed class AgentFixture : IAsyncLifetime
         vault.AddOrReplace(new ConnectionProfile { Name = "pg", Driver = "postgres", ConnectionString = TestEnv.PgCs });
         vault.AddOrReplace(new ConnectionProfile { Name = "pg_odbc", Driver = "odbc", ConnectionString = TestEnv.PgOdbcCs });
         vault.Save();
+
+        var browsers = Directory.CreateTempSubdirectory("alvovia-pw-").FullName;
+        System.Diagnostics.Process.Start("bash", new[] { Path.Combine(TestEnv.Root, "stubs", "whatsapp-setup.sh"), Stub.WaPort, browsers })
+            .WaitForExit();
+        Environment.SetEnvironmentVariable("PLAYWRIGHT_BROWSERS_PATH", browsers);
 
         var settings = new AgentSettings { RelayUrl = Stub.Url, ApiUrl = Stub.Url + "/api" };
         _run = AgentRuntime.ServeAsync(settings, _cts.Token, null);

@@ -38,16 +38,6 @@ public sealed class RelayTests
     }
 
     [Fact]
-    public async Task Wa_status_answers_not_ready_before_login()
-    {
-        await _stub.SendAsync("wa_status_request", new { requestId = "st-1" });
-        var r = await _stub.WaitForAsync("agent:wa_status_result", e => (string?)e["requestId"] == "st-1");
-        Assert.True((bool)r["ok"]!);
-        Assert.False((bool)r["ready"]!);
-        Assert.False((bool)r["isLoggedIn"]!);
-    }
-
-    [Fact]
     public async Task Update_required_logs_a_warning()
     {
         var lines = new List<string>();

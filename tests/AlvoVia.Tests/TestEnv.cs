@@ -48,12 +48,13 @@ public sealed class StubServer : IDisposable
     private readonly Process _node;
     public readonly HttpClient Http = new();
     public string Url { get; }
+    public string WaPort { get; }
 
     public StubServer()
     {
         var psi = new ProcessStartInfo("node") { RedirectStandardOutput = true, RedirectStandardError = true };
         psi.ArgumentList.Add(Path.Combine(TestEnv.Root, "stubs", "server.js"));
-        foreach (var a in new[] { "--port", "0", "--data", Directory.CreateTempSubdirectory("alvovia-stub-").FullName })
+        foreach (var a in new[] { "--port", "0", "--wa-port", "0", "--data", Directory.CreateTempSubdirectory("alvovia-stub-").FullName })
             psi.ArgumentList.Add(a);
         _node = Process.Start(psi)!;
         var port = new TaskCompletionSource<string>();
@@ -65,7 +66,9 @@ public sealed class StubServer : IDisposable
         _node.BeginOutputReadLine();
         _node.BeginErrorReadLine();
         if (!port.Task.Wait(15000)) throw new TimeoutException("stub başlamadı");
-        Url = "http://127.0.0.1:" + port.Task.Result;
+        var ports = port.Task.Result.Split(' ');
+        Url = "http://127.0.0.1:" + ports[0];
+        WaPort = ports[1];
     }
 
     public async Task SendAsync(string evt, object data) =>
