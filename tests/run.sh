@@ -4,7 +4,7 @@
 set -euo pipefail
 cd "$(dirname "$0")/.."
 
-pkgs="mariadb-server mariadb-client postgresql postgresql-client unixodbc odbc-postgresql xvfb xauth chromium"
+pkgs="mariadb-server mariadb-client postgresql postgresql-client unixodbc odbc-postgresql openssl xvfb xauth chromium"
 missing=$(for p in $pkgs; do dpkg -s "$p" >/dev/null 2>&1 || echo "$p"; done)
 if [ -n "$missing" ]; then
   apt-get update -q

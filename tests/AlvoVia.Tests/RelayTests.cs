@@ -1,5 +1,4 @@
 using AlvoVia.Linux.Core;
-using Newtonsoft.Json.Linq;
 
 namespace AlvoVia.Tests;
 
@@ -27,14 +26,14 @@ public sealed class RelayTests
     [Fact]
     public async Task Profile_caps_reported_per_profile_on_connect()
     {
-        JToken Caps(string name) => _stub.WaitForAsync("agent:profile_caps", e => (string?)e["profileName"] == name).Result["caps"]!;
-        await Task.Yield();
-        Assert.True((bool)Caps("maria")["canWrite"]!);
-        Assert.Equal("mysql", (string?)Caps("maria")["driver"]);
-        Assert.False((bool)Caps("maria_ro")["canWrite"]!);
-        Assert.True((bool)Caps("maria_ro")["canRead"]!);
-        Assert.True((bool)Caps("pg")["canWrite"]!);
-        Assert.Equal("postgres", (string?)Caps("pg")["driver"]);
+        async Task<(bool, bool, string?)> Caps(string name)
+        {
+            var c = (await _stub.WaitForAsync("agent:profile_caps", e => (string?)e["profileName"] == name))["caps"]!;
+            return ((bool)c["canRead"]!, (bool)c["canWrite"]!, (string?)c["driver"]);
+        }
+        Assert.Equal((true, true, "mysql"), await Caps("maria"));
+        Assert.Equal((true, false, "mysql"), await Caps("maria_ro"));
+        Assert.Equal((true, true, "postgres"), await Caps("pg"));
     }
 
     [Fact]
