@@ -48,10 +48,11 @@ public sealed class BackupExecutor
         _runs[runId] = cts;
         var rawPath = Path.Combine(Path.GetTempPath(), $"brivitec-backup-{runId}.dump");
         var outPath = rawPath + ".out";
-        var lastPercent = -1;
+        var lastProgress = "";
         Task Progress(string stage, int percent)
         {
-            if (percent == Interlocked.Exchange(ref lastPercent, percent)) return Task.CompletedTask;
+            var key = stage + ":" + percent;
+            if (Interlocked.Exchange(ref lastProgress, key) == key) return Task.CompletedTask;
             return _emit("agent:db_backup_progress", new { runId, stage, percent });
         }
 
@@ -73,7 +74,6 @@ public sealed class BackupExecutor
 
             var passphrase = PassphraseStore.Get(req.JobId);
             var encrypted = passphrase != null;
-            lastPercent = -1;
             await Progress(encrypted ? "encrypt" : "compress", 0);
             if (encrypted)
             {
@@ -89,7 +89,6 @@ public sealed class BackupExecutor
             }
 
             token.ThrowIfCancellationRequested();
-            lastPercent = -1;
             await Progress("upload", 0);
             var sizeBytes = new FileInfo(outPath).Length;
             await using (var body = File.OpenRead(outPath))

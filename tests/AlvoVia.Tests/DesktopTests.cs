@@ -56,17 +56,15 @@ public sealed class DesktopTests : IClassFixture<StubServer>
     public async Task Start_runs_the_agent_which_stops_at_the_licence_gate()
     {
         var status = Tab(0);
-        var gateLogged = false;
-        Action<string> h = l => { if (l.Contains("Geçerli bir lisans/aktivasyon bulunamadı")) gateLogged = true; };
-        Logger.OnLog += h;
+        using var log = new LogCapture();
         try
         {
             Assert.Equal("durduruldu", Cell(status, 0).Text);
             Click(status, "Başlat");
-            await Until(() => gateLogged && Cell(status, 0).Text == "durduruldu", "gate");
+            await Until(() => log.Has("Geçerli bir lisans/aktivasyon bulunamadı") && Cell(status, 0).Text == "durduruldu", "gate");
             Assert.Equal("Başlat", Find<Button>(status, _ => true).Content);
         }
-        finally { Logger.OnLog -= h; Environment.ExitCode = 0; }
+        finally { Environment.ExitCode = 0; }
     }
 
     [AvaloniaFact]

@@ -1,6 +1,5 @@
 using System.Diagnostics;
 using AlvoVia.Linux.Cli;
-using AlvoVia.Linux.Core;
 using Newtonsoft.Json;
 
 namespace AlvoVia.Tests;
@@ -14,17 +13,15 @@ public sealed class GateTests
     [Fact]
     public async Task Run_without_activation_stops_at_the_gate_with_exit_code_1()
     {
-        var lines = new List<string>();
-        Action<string> h = l => { lock (lines) lines.Add(l); };
-        Logger.OnLog += h;
+        using var log = new LogCapture();
         try
         {
             await AgentRuntime.RunAsync(CancellationToken.None);
             Assert.Equal(1, Environment.ExitCode);
         }
-        finally { Logger.OnLog -= h; Environment.ExitCode = 0; }
-        Assert.Contains(lines, l => l.Contains("[ERROR] Geçerli bir lisans/aktivasyon bulunamadı."));
-        Assert.Contains(lines, l => l.Contains("[ERROR] Çözüm: interaktif kurulumu çalıştırın → sudo alvovia setup"));
+        finally { Environment.ExitCode = 0; }
+        Assert.True(log.Has("[ERROR] Geçerli bir lisans/aktivasyon bulunamadı."));
+        Assert.True(log.Has("[ERROR] Çözüm: interaktif kurulumu çalıştırın → sudo alvovia setup"));
     }
 
     private async Task<(int code, string output)> Setup(string input)

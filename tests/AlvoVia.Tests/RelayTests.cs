@@ -1,4 +1,3 @@
-using AlvoVia.Linux.Core;
 
 namespace AlvoVia.Tests;
 
@@ -39,17 +38,9 @@ public sealed class RelayTests
     [Fact]
     public async Task Update_required_logs_a_warning()
     {
-        var lines = new List<string>();
-        Action<string> h = l => { lock (lines) lines.Add(l); };
-        Logger.OnLog += h;
-        try
-        {
-            await _stub.SendAsync("update_required", new { minVersion = "9.9.9" });
-            await TestEnv.Eventually(() =>
-            {
-                lock (lines) return Task.FromResult(lines.FirstOrDefault(l => l.Contains("[WARN]") && l.Contains("minimum version 9.9.9")));
-            }, "update warning");
-        }
-        finally { Logger.OnLog -= h; }
+        using var log = new LogCapture();
+        await _stub.SendAsync("update_required", new { minVersion = "9.9.9" });
+        await TestEnv.Eventually(() =>
+            Task.FromResult(log.Has("[WARN] Update required: minimum version 9.9.9") ? "" : null), "update warning");
     }
 }

@@ -42,6 +42,16 @@ internal static class TestEnv
     }
 }
 
+/// <summary>Collects the Logger lines written while it is alive.</summary>
+public sealed class LogCapture : IDisposable
+{
+    private readonly List<string> _lines = new();
+    public LogCapture() => AlvoVia.Linux.Core.Logger.OnLog += Add;
+    private void Add(string line) { lock (_lines) _lines.Add(line); }
+    public bool Has(string text) { lock (_lines) return _lines.Any(l => l.Contains(text)); }
+    public void Dispose() => AlvoVia.Linux.Core.Logger.OnLog -= Add;
+}
+
 /// <summary>Runs stubs/server.js on a free port for the tests.</summary>
 public sealed class StubServer : IDisposable
 {
