@@ -1,6 +1,6 @@
 using AlvoVia.Linux.Config;
 using AlvoVia.Linux.Database;
-using MySql.Data.MySqlClient;
+using MySqlConnector;
 
 namespace AlvoVia.Linux.Backup;
 

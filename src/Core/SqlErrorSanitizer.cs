@@ -2,7 +2,7 @@ using System.Data.Odbc;
 using System.Net.Sockets;
 using System.Security.Cryptography;
 using Microsoft.Data.SqlClient;
-using MySql.Data.MySqlClient;
+using MySqlConnector;
 using Npgsql;
 
 namespace AlvoVia.Linux.Core;

@@ -1,6 +1,6 @@
 using System.Data.Common;
 using AlvoVia.Linux.Config;
-using MySql.Data.MySqlClient;
+using MySqlConnector;
 using Npgsql;
 
 namespace AlvoVia.Linux.Database;

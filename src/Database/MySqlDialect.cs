@@ -1,10 +1,10 @@
 using System.Data.Common;
-using MySql.Data.MySqlClient;
+using MySqlConnector;
 
 namespace AlvoVia.Linux.Database;
 
 /// <summary>
-/// Oracle MySQL / MariaDB dialecti. MySql.Data sync API kullanıyoruz.
+/// Oracle MySQL / MariaDB dialecti. MySqlConnector sync API kullanıyoruz.
 /// </summary>
 public sealed class MySqlDialect : IQueryDialect
 {

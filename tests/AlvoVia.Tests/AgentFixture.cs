@@ -1,6 +1,6 @@
 using AlvoVia.Linux.Cli;
 using AlvoVia.Linux.Config;
-using MySql.Data.MySqlClient;
+using MySqlConnector;
 using Newtonsoft.Json.Linq;
 using Npgsql;
 

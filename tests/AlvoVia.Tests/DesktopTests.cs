@@ -4,6 +4,7 @@ using AlvoVia.Linux.Core;
 using AlvoVia.Mac;
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Interactivity;
@@ -139,14 +140,22 @@ public sealed class DesktopTests : IClassFixture<StubServer>
     }
 
     [AvaloniaFact]
-    public async Task Log_lines_reach_the_log_tab_and_clear_empties_it()
+    public async Task Launch_lines_reach_the_log_tab_and_clear_empties_it()
     {
-        var tab = Tab(5);
-        var box = Find<TextBox>(tab, t => t.IsReadOnly);
-        Logger.Info("masaüstü log denemesi");
-        await Until(() => box.Text?.Contains("[INFO] masaüstü log denemesi") == true, "log line");
-        Click(tab, "Temizle");
-        Assert.Equal("", box.Text);
+        Environment.SetEnvironmentVariable("ALVOVIA_UPDATE_URL", _stub.Url + "/update");
+        var app = new App { ApplicationLifetime = new ClassicDesktopStyleApplicationLifetime() };
+        app.OnFrameworkInitializationCompleted();
+        var window = app.ShowTab(5);
+        try
+        {
+            var tab = (Control)((TabItem)((TabControl)window.Content!).Items[5]!).Content!;
+            var box = Find<TextBox>(tab, t => t.IsReadOnly);
+            await Until(() => box.Text?.Contains("[ERROR] Çözüm: interaktif kurulumu çalıştırın") == true, "launch lines");
+            Assert.Contains("[ERROR] Geçerli bir lisans/aktivasyon bulunamadı.", box.Text);
+            Click(tab, "Temizle");
+            Assert.Equal("", box.Text);
+        }
+        finally { window.Close(); Environment.ExitCode = 0; }
     }
 
     [AvaloniaFact]

@@ -73,15 +73,18 @@ public sealed class QueryTests
         Assert.StartsWith("ERR-", (string?)r["error"]!["opaqueId"]);
     }
 
-    [Fact]
-    public async Task Cancel_stops_a_running_query()
+    [Theory]
+    [InlineData("maria", "SELECT SLEEP(30) AS s")]
+    [InlineData("pg", "SELECT pg_sleep(30)")]
+    public async Task Cancel_stops_a_running_query(string profile, string sql)
     {
         var id = Guid.NewGuid().ToString("N");
-        await _stub.SendAsync("query_request", new { queryId = id, queryText = "SELECT pg_sleep(30)", connectionProfile = "pg" });
+        await _stub.SendAsync("query_request", new { queryId = id, queryText = sql, connectionProfile = profile });
         await Task.Delay(1500);
         await _stub.SendAsync("query_cancel", new { queryId = id });
         var err = await _stub.WaitForAsync("agent:query_error", e => (string?)e["queryId"] == id, 10000);
         Assert.Equal("CANCELLED", (string?)err["category"]);
+        Assert.DoesNotContain(await _stub.EventsAsync("agent:query_done"), e => (string?)e["queryId"] == id);
     }
 
     [Fact]

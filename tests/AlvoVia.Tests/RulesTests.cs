@@ -4,7 +4,7 @@ using AlvoVia.Linux.Config;
 using AlvoVia.Linux.Core;
 using AlvoVia.Linux.Database;
 using AlvoVia.Linux.License;
-using MySql.Data.MySqlClient;
+using MySqlConnector;
 using Npgsql;
 
 namespace AlvoVia.Tests;

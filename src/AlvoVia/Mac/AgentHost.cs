@@ -21,6 +21,7 @@ public sealed class AgentHost
         if (IsRunning) return;
         var cts = _cts = new CancellationTokenSource();
         IsRunning = true;
+        SetConnected(false);
         _run = Task.Run(async () =>
         {
             try { await AgentRuntime.RunAsync(cts.Token, SetConnected); }

@@ -26,9 +26,9 @@ public sealed class App : Application
         if (ApplicationLifetime is IClassicDesktopStyleApplicationLifetime desktop)
         {
             desktop.ShutdownMode = ShutdownMode.OnExplicitShutdown;
-            _host.Start();
             SetupTray();
             ShowTab(0).RunUpdateCheck();
+            _host.Start();
         }
         base.OnFrameworkInitializationCompleted();
     }
