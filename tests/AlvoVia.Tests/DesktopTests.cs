@@ -1,6 +1,5 @@
 using System.Diagnostics;
 using AlvoVia.Linux.Config;
-using AlvoVia.Linux.Core;
 using AlvoVia.Mac;
 using Avalonia;
 using Avalonia.Controls;
