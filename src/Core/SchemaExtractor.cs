@@ -2,6 +2,7 @@ using System.Data;
 using System.Data.Common;
 using AlvoVia.Linux.Config;
 using AlvoVia.Linux.Database;
+using MySqlConnector;
 
 namespace AlvoVia.Linux.Core;
 
@@ -14,7 +15,7 @@ public static class SchemaExtractor
         using var conn = dialect.OpenConnection(profile.ConnectionString);
 
         // Lấy danh sách tables
-        var tableSchema = conn.GetSchema("Tables");
+        var tableSchema = conn is MySqlConnection my ? my.GetSchema("Tables", new[] { null, my.Database }) : conn.GetSchema("Tables");
         // Providers differ in the case of schema column names, so upper case is tried first and
         // lower case is the fallback.
         var nameCol = tableSchema.Columns.Contains("TABLE_NAME") ? "TABLE_NAME" : "table_name";
@@ -36,7 +37,7 @@ public static class SchemaExtractor
         }
 
         // Columns
-        var colSchema = conn.GetSchema("Columns");
+        var colSchema = conn is MySqlConnection myc ? myc.GetSchema("Columns", new[] { null, myc.Database }) : conn.GetSchema("Columns");
         var tCol = colSchema.Columns.Contains("TABLE_NAME") ? "TABLE_NAME" : "table_name";
         var cCol = colSchema.Columns.Contains("COLUMN_NAME") ? "COLUMN_NAME" : "column_name";
         var dtCol = colSchema.Columns.Contains("DATA_TYPE") ? "DATA_TYPE" : "data_type";

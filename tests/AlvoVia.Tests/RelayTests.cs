@@ -12,7 +12,8 @@ public sealed class RelayTests
     {
         await _stub.SendAsync("schema_request", "maria");
         var schema = await _stub.WaitForAsync("agent:schema", e => (string?)e["profileName"] == "maria");
-        var items = schema["tables"]!.Single(t => (string?)t["name"] == "items");
+        var items = Assert.Single(schema["tables"]!);
+        Assert.Equal("items", (string?)items["name"]);
         Assert.Equal(new[] { "id", "name", "price" }, items["columns"]!.Select(c => (string?)c["name"]).OrderBy(n => n));
         Assert.False((bool)items["columns"]!.Single(c => (string?)c["name"] == "name")["nullable"]!);
         Assert.True((bool)items["columns"]!.Single(c => (string?)c["name"] == "price")["nullable"]!);
