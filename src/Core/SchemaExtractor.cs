@@ -13,9 +13,12 @@ public static class SchemaExtractor
         var tables = new List<SchemaTable>();
         var dialect = DialectFactory.Get(DialectFactory.Parse(profile.Driver));
         using var conn = dialect.OpenConnection(profile.ConnectionString);
+        // MySqlConnector lists every database the user can see unless restricted to the connected one.
+        DataTable Schema(string collection) =>
+            conn is MySqlConnection ? conn.GetSchema(collection, new[] { null, conn.Database }) : conn.GetSchema(collection);
 
         // Lấy danh sách tables
-        var tableSchema = conn is MySqlConnection my ? my.GetSchema("Tables", new[] { null, my.Database }) : conn.GetSchema("Tables");
+        var tableSchema = Schema("Tables");
         // Providers differ in the case of schema column names, so upper case is tried first and
         // lower case is the fallback.
         var nameCol = tableSchema.Columns.Contains("TABLE_NAME") ? "TABLE_NAME" : "table_name";
@@ -37,7 +40,7 @@ public static class SchemaExtractor
         }
 
         // Columns
-        var colSchema = conn is MySqlConnection myc ? myc.GetSchema("Columns", new[] { null, myc.Database }) : conn.GetSchema("Columns");
+        var colSchema = Schema("Columns");
         var tCol = colSchema.Columns.Contains("TABLE_NAME") ? "TABLE_NAME" : "table_name";
         var cCol = colSchema.Columns.Contains("COLUMN_NAME") ? "COLUMN_NAME" : "column_name";
         var dtCol = colSchema.Columns.Contains("DATA_TYPE") ? "DATA_TYPE" : "data_type";
