@@ -72,7 +72,7 @@ public static class AgentRuntime
 
                 // The query token is linked to externalCt, so shutdown cancels every running query
                 // as well as a per-query cancel from the client.
-                var cts = CancellationTokenSource.CreateLinkedTokenSource(externalCt);
+                using var cts = CancellationTokenSource.CreateLinkedTokenSource(externalCt);
                 // The entry is keyed by the client's queryId, so two live queries with the same id
                 // (or both with an empty id) share one slot, and a cancel reaches only the one
                 // stored last.
@@ -98,14 +98,13 @@ public static class AgentRuntime
                     }
                 }
 
-                // Only a query that runs to the end of its stream is removed here. A cancelled
-                // query was already removed by OnQueryCancel. A query that throws stays in the map
-                // with its linked source, and a later request that reuses the same queryId
-                // overwrites that entry.
+                // A query that runs to the end of its stream is removed here, one that throws in the
+                // catch below. A cancelled query was already removed by OnQueryCancel.
                 activeQueries.TryRemove(queryId, out _);
             }
             catch (Exception ex)
             {
+                activeQueries.TryRemove(queryId, out _);
                 Logger.Error($"Query {queryId} dispatch failed: {ex.Message}");
                 // The exception message is only logged. The client receives just the generic
                 // category and opaque id.

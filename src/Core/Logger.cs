@@ -67,7 +67,8 @@ public static class Logger
         // After Shutdown, lines still reach console and OnLog but never the file.
         if (!_queue.IsAddingCompleted)
         {
-            _queue.TryAdd(line); // 10k kuyruk doluysa drop, log spam korunmasi
+            try { _queue.TryAdd(line); } // 10k kuyruk doluysa drop, log spam korunmasi
+            catch (InvalidOperationException) { } // Shutdown completed adding after the check
         }
     }
 

@@ -98,10 +98,10 @@ public sealed class QueryExecutor
         {
             var safe = SqlErrorSanitizer.Sanitize(ex);
             Logger.Error($"Query {queryId} failed: {safe.LocalMessage}");
-            yield return new QueryError { QueryId = queryId, Category = safe.Category.ToString().ToUpperInvariant(), OpaqueId = safe.OpaqueId };
             try { reader?.Dispose(); } catch { }
             try { cmd?.Dispose(); } catch { }
             try { conn?.Dispose(); } catch { }
+            yield return new QueryError { QueryId = queryId, Category = safe.Category.ToString().ToUpperInvariant(), OpaqueId = safe.OpaqueId };
             yield break;
         }
 

@@ -64,10 +64,8 @@ public sealed class MsSqlDialect : IQueryDialect
         }
 
         return $@"
-            SELECT TOP {pageSize} * FROM (
-                SELECT IDENTITY(int, 1, 1) AS _mubi_rn, * INTO #_mubi_paged FROM ({originalSql}) t
-                SELECT * FROM #_mubi_paged WHERE _mubi_rn > {offset}
-            ) _t";
+            SELECT IDENTITY(int, 1, 1) AS _mubi_rn, * INTO #_mubi_paged FROM ({originalSql}) t
+            SELECT TOP {pageSize} * FROM #_mubi_paged WHERE _mubi_rn > {offset} ORDER BY _mubi_rn";
     }
 
     public string BuildCountQuery(string originalSql)

@@ -482,7 +482,7 @@ internal static class BridgeScript
             return;
           }
           if (req.method !== 'POST') return;
-          if (req.kind === 'fetch-err' || (req.status && (req.status < 200 || req.status >= 300))) return;
+          if (req.kind === 'fetch-err' || !(req.status >= 200 && req.status < 300)) return;
           var u = (req.url || '').toLowerCase();
           var isUploadLike = /(\/upload|\/mms|\/mmg|t62|\/media\/|status)/.test(u);
           if (!isUploadLike) return;

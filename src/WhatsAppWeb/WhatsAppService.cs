@@ -268,6 +268,9 @@ public sealed class WhatsAppService
         try
         {
             await _ctx.ClearCookiesAsync();
+            var cdp = await _ctx.NewCDPSessionAsync(_page);
+            await cdp.SendAsync("Storage.clearDataForOrigin", new Dictionary<string, object> { ["origin"] = "https://web.whatsapp.com", ["storageTypes"] = "all" });
+            IsBridgeReady = false;
             await _page.GotoAsync("https://web.whatsapp.com/");
             IsLoggedIn = false;
             LoginStateChanged?.Invoke(false);
@@ -310,7 +313,7 @@ public sealed class WhatsAppService
                 try { OnBridgeMessage(json); } catch { }
             }));
 
-            string? waJsCode = await TryFetchWaJsAsync();
+            string waJsCode = await TryFetchWaJsAsync() ?? throw new InvalidOperationException("wa-js indirilemedi");
 
             string bridgeJs = @"
 ;
@@ -783,7 +786,7 @@ public sealed class WhatsAppService
             return;
           }
           if (req.method !== 'POST') return;
-          if (req.kind === 'fetch-err' || (req.status && (req.status < 200 || req.status >= 300))) return;
+          if (req.kind === 'fetch-err' || !(req.status >= 200 && req.status < 300)) return;
           var u = (req.url || '').toLowerCase();
           var isUploadLike = /(\/upload|\/mms|\/mmg|t62|\/media\/|status)/.test(u);
           if (!isUploadLike) return;
@@ -908,7 +911,12 @@ public sealed class WhatsAppService
         catch (Exception ex)
         {
             Logger.Error("[WAService] Init: " + ex.Message);
-            _initTcs?.TrySetException(ex);
+            try { if (_ctx is not null) await _ctx.CloseAsync(); } catch { }
+            _pw?.Dispose();
+            _ctx = null; _page = null; _pw = null;
+            var failed = _initTcs;
+            lock (_initLock) _initTcs = null;
+            failed?.TrySetException(ex);
         }
     }
 
@@ -933,8 +941,10 @@ public sealed class WhatsAppService
         _pending[rid] = tcs;
         try
         {
-            await _page.EvaluateAsync<object>(script);
-            var done = await Task.WhenAny(tcs.Task, Task.Delay(timeoutMs));
+            var evaluation = _page.EvaluateAsync<object>(script);
+            var timeout = Task.Delay(timeoutMs);
+            var done = await Task.WhenAny(tcs.Task, evaluation, timeout);
+            if (done == evaluation) { await evaluation; done = await Task.WhenAny(tcs.Task, timeout); }
             if (done != tcs.Task)
                 throw new TimeoutException("RPC timeout: " + rid);
             return await tcs.Task;
@@ -965,17 +975,8 @@ public sealed class WhatsAppService
                     break;
                 }
                 case "wajs_loaded":
-                {
-                    IsBridgeReady = true;
-                    if (!IsLoggedIn)
-                    {
-                        IsLoggedIn = true;
-                        LoginStateChanged?.Invoke(true);
-                        LastQrDataUrl = null;
-                        QrUpdated?.Invoke(null);
-                    }
+                    // wa-js also loads on the QR screen; ready and logged in wait for "authenticated".
                     break;
-                }
                 case "authenticated":
                 {
                     IsBridgeReady = true;

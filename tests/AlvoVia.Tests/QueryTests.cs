@@ -1,4 +1,7 @@
+using AlvoVia.Linux.Config;
+using AlvoVia.Linux.Core;
 using Newtonsoft.Json.Linq;
+using Npgsql;
 
 namespace AlvoVia.Tests;
 
@@ -71,6 +74,22 @@ public sealed class QueryTests
         r = await Run("pg", "SELEC id FROM items");
         Assert.Equal("SYNTAX", (string?)r["error"]!["category"]);
         Assert.StartsWith("ERR-", (string?)r["error"]!["opaqueId"]);
+    }
+
+    [Fact]
+    public async Task Failed_query_closes_its_connection_when_the_reader_stops_at_the_error()
+    {
+        var vault = ConnectionProfileStore.Load();
+        vault.AddOrReplace(new ConnectionProfile { Name = "pg_error", Driver = "postgres", ConnectionString = TestEnv.PgCs + ";Pooling=false;Application Name=alvovia-error" });
+        await foreach (var item in new QueryExecutor(vault).ExecuteAsync(new QueryRequest { QueryId = "q-err", QueryText = "SELEC 1", ConnectionProfile = "pg_error" }, default))
+        {
+            Assert.IsType<QueryError>(item);
+            break;
+        }
+        await using var pg = new NpgsqlConnection(TestEnv.PgCs);
+        await pg.OpenAsync();
+        await using var cmd = new NpgsqlCommand("SELECT count(*) FROM pg_stat_activity WHERE application_name = 'alvovia-error'", pg);
+        await TestEnv.Eventually(async () => (long)(await cmd.ExecuteScalarAsync())! == 0 ? "kapandı" : null, "bağlantı kapanması", 5000);
     }
 
     [Theory]

@@ -97,7 +97,8 @@ public sealed class PagingTests
         Assert.Contains("OFFSET 0 ROWS", MsSql(null, 1));
         Assert.Contains("WHERE _mubi_rn BETWEEN 101 AND 150", MsSql("10.50.1600.1", 3));
         Assert.Equal("SELECT TOP 50 * FROM (SELECT a FROM t) _t", MsSql("8.00.2039", 1));
-        Assert.Contains("SELECT * FROM #_mubi_paged WHERE _mubi_rn > 100", MsSql("8.00.2039", 3));
+        Assert.Equal("SELECT IDENTITY(int, 1, 1) AS _mubi_rn, * INTO #_mubi_paged FROM (SELECT a FROM t) t " +
+            "SELECT TOP 50 * FROM #_mubi_paged WHERE _mubi_rn > 100 ORDER BY _mubi_rn", MsSql("8.00.2039", 3));
     }
 }
 
