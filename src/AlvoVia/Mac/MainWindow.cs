@@ -305,14 +305,18 @@ public sealed class MainWindow : Window
         switch (driver)
         {
             case "mysql":
-                return $"Server={host};Port={(port.Length == 0 ? "3306" : port)};Database={db};Uid={user};Pwd={pass};SslMode=Preferred";
+                return $"Server={QuoteValue(host)};Port={(port.Length == 0 ? "3306" : port)};Database={QuoteValue(db)};Uid={QuoteValue(user)};Pwd={QuoteValue(pass)};SslMode=Preferred";
             case "postgres":
-                return $"Host={host};Port={(port.Length == 0 ? "5432" : port)};Database={db};Username={user};Password={pass};SslMode=Prefer";
+                return $"Host={QuoteValue(host)};Port={(port.Length == 0 ? "5432" : port)};Database={QuoteValue(db)};Username={QuoteValue(user)};Password={QuoteValue(pass)};SslMode=Prefer";
             default: // mssql (ODBC goes raw-only, see OnDriverChanged)
                 string server = host + (port.Length == 0 ? "" : "," + port);
-                return $"Server={server};Database={db};User Id={user};Password={pass};TrustServerCertificate=true";
+                return $"Server={QuoteValue(server)};Database={QuoteValue(db)};User Id={QuoteValue(user)};Password={QuoteValue(pass)};TrustServerCertificate=true";
         }
     }
+
+    // Quotes a value only where the connection-string syntax needs it (";", quotes, edge spaces).
+    private static string QuoteValue(string value) =>
+        new System.Data.Common.DbConnectionStringBuilder { ["v"] = value }.ConnectionString.Substring(2);
 
     private void LoadProfiles()
     {
@@ -715,9 +719,10 @@ public sealed class MainWindow : Window
         _waStatus.Foreground = Brushes.DarkOrange;
         try
         {
-            await System.Threading.Tasks.Task.Run(() => CarpetHost.Main(new[] { "install", "chromium" }));
+            int exitCode = await System.Threading.Tasks.Task.Run(() => CarpetHost.Main(new[] { "install", "chromium" }));
+            if (exitCode != 0) throw new Exception($"Chromium indirilemedi (çıkış kodu {exitCode})");
             _waStatus.Text = "Chromium hazır. WhatsApp başlatılıyor — QR birazdan görünecek.";
-            WhatsAppService.Instance.InitializeAsync();
+            await WhatsAppService.Instance.InitializeAsync();
             _waEnableBtn.IsVisible = false;
         }
         catch (Exception ex)
