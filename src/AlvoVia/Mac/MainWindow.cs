@@ -13,7 +13,6 @@ using DialectFactory = AlvoVia.Linux.Database.DialectFactory;
 using DriverKind = AlvoVia.Linux.Database.DriverKind;
 using WhatsAppService = AlvoVia.Linux.WhatsAppWeb.WhatsAppService;
 using SendResult = AlvoVia.Linux.WhatsAppWeb.SendResult;
-using CarpetHost = Microsoft.Playwright.Program;
 
 namespace AlvoVia.Mac;
 
@@ -719,7 +718,7 @@ public sealed class MainWindow : Window
         _waStatus.Foreground = Brushes.DarkOrange;
         try
         {
-            int exitCode = await System.Threading.Tasks.Task.Run(() => CarpetHost.Main(new[] { "install", "chromium" }));
+            int exitCode = await System.Threading.Tasks.Task.Run(() => Microsoft.Playwright.Program.Main(new[] { "install", "chromium" }));
             if (exitCode != 0) throw new Exception($"Chromium indirilemedi (çıkış kodu {exitCode})");
             _waStatus.Text = "Chromium hazır. WhatsApp başlatılıyor — QR birazdan görünecek.";
             await WhatsAppService.Instance.InitializeAsync();
