@@ -134,9 +134,9 @@ namespace AlvoVia.Linux.Backup
             public override bool CanWrite => true;
             public override long Length => throw new NotSupportedException();
             public override long Position { get => throw new NotSupportedException(); set => throw new NotSupportedException(); }
-            public override int Read(byte[] b, int o, int c) { throw new NotSupportedException(); }
-            public override long Seek(long o, SeekOrigin or) { throw new NotSupportedException(); }
-            public override void SetLength(long v) { throw new NotSupportedException(); }
+            public override int Read(byte[] buffer, int offset, int count) { throw new NotSupportedException(); }
+            public override long Seek(long offset, SeekOrigin origin) { throw new NotSupportedException(); }
+            public override void SetLength(long value) { throw new NotSupportedException(); }
         }
     }
 }

@@ -1,7 +1,7 @@
 namespace AlvoVia.Linux.Config;
 
 /// <summary>
-/// Plain settings record; ConnectionStore writes it only inside the encrypted profiles.dat vault.
+/// Plain settings record; ConnectionProfileStore writes it only inside the encrypted profiles.dat vault.
 /// </summary>
 public sealed class ConnectionProfile
 {

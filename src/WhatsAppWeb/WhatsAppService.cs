@@ -1032,15 +1032,15 @@ public sealed class WhatsAppService
     private static string GetUserDataDir()
     {
         // Once /var/lib/brivitec (yazilabilirse), yoksa XDG_DATA_HOME ya da ~/.local/share altindaki brivitec/.
-        const string devCandidate = "/var/lib/brivitec";
-        if (System.IO.Directory.Exists(devCandidate) && IsWritable(devCandidate))
-            return System.IO.Path.Combine(devCandidate, "WhatsAppWeb");
+        const string systemDir = "/var/lib/brivitec";
+        if (System.IO.Directory.Exists(systemDir) && IsWritable(systemDir))
+            return System.IO.Path.Combine(systemDir, "WhatsAppWeb");
 
         try
         {
-            System.IO.Directory.CreateDirectory(devCandidate);
-            if (IsWritable(devCandidate))
-                return System.IO.Path.Combine(devCandidate, "WhatsAppWeb");
+            System.IO.Directory.CreateDirectory(systemDir);
+            if (IsWritable(systemDir))
+                return System.IO.Path.Combine(systemDir, "WhatsAppWeb");
         }
         catch { /* permission yok, fallback */ }
 
