@@ -42,7 +42,7 @@ public static class Logger
     public static void Write(LogLevel level, string msg)
     {
         // Filtering on level happens before scrubbing, so dropped messages cost nothing.
-        if ((int)level < (int)MinLevel) return;
+        if (level < MinLevel) return;
 
         // Scrubbed once here, so console, OnLog subscribers and the file all get the masked text.
         var scrubbed = LogSanitizer.Scrub(msg);

@@ -17,7 +17,7 @@ public static class SchemaExtractor
         DataTable Schema(string collection) =>
             conn is MySqlConnection ? conn.GetSchema(collection, new[] { null, conn.Database }) : conn.GetSchema(collection);
 
-        // Lấy danh sách tables
+        // Tables
         var tableSchema = Schema("Tables");
         // Providers differ in the case of schema column names, so upper case is tried first and
         // lower case is the fallback.
