@@ -270,6 +270,7 @@ public sealed class WhatsAppService
             await _ctx.ClearCookiesAsync();
             var cdp = await _ctx.NewCDPSessionAsync(_page);
             await cdp.SendAsync("Storage.clearDataForOrigin", new Dictionary<string, object> { ["origin"] = "https://web.whatsapp.com", ["storageTypes"] = "all" });
+            await cdp.DetachAsync();
             IsBridgeReady = false;
             await _page.GotoAsync("https://web.whatsapp.com/");
             IsLoggedIn = false;
